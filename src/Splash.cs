@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Reflection;
-using sunscapelib;
+using SunscapeLib;
 
 namespace Sunscape
 {

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using System.Diagnostics;
 using Microsoft.WindowsMobile.Status;
 using Microsoft.WindowsMobile.PocketOutlook;
-using sunscapelib;
+using SunscapeLib;
 using System.Threading;
 
 namespace Sunscape
@@ -46,6 +46,11 @@ namespace Sunscape
 			splashThread.Priority = ThreadPriority.Highest; 
 			splashThread.IsBackground = true; 
 			splashThread.Start(); 
+			// SunscapeMain closes the splash, so it waits until the splash exists and has its window.
+			while (SunscapeMain.splashForm == null || !SunscapeMain.splashForm.IsHandleCreated)
+			{
+				Thread.Sleep(10);
+			}
 
 			//Start the main program threads
 			Application.Run(new SunscapeMain());

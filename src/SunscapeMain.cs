@@ -587,7 +587,7 @@ namespace Sunscape
             NativeMethods.SetCursor(IntPtr.Zero);
 
             // Window setup.
-            this.basePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+            this.basePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             // stime is filled before the first paint so that GetWallpaper picks the right hourly
             // file.
             this.stime = new NativeMethods.SYSTEMTIME();
@@ -708,7 +708,7 @@ namespace Sunscape
                 }
                 catch
                 {
-                    this.bbuffer = this.Scale(new Bitmap(this.basePath + "\\img\\msc\\unknowncaller.png"), this.screenRight, this.screenBottom);
+                    this.bbuffer = this.Scale(new Bitmap(this.basePath + "/img/msc/unknowncaller.png"), this.screenRight, this.screenBottom);
                 }
             }
             else
@@ -1128,24 +1128,24 @@ namespace Sunscape
             {
                 case NativeMethods.DMDO_0:
                     {
-                        string hourWallpaper = this.basePath + "\\img\\walls\\portrait\\portrait_" +
+                        string hourWallpaper = this.basePath + "/img/walls/portrait/portrait_" +
                                                this.stime.wHour + ".jpg";
                         this.bbuffer = this.doSunscapeEffect && File.Exists(hourWallpaper)
                                            ? this.Scale(
                                                new Bitmap(hourWallpaper))
                                            : this.Scale(
-                                               new Bitmap(this.basePath + "\\img\\wallpaper.jpg"));
+                                               new Bitmap(this.basePath + "/img/wallpaper.jpg"));
                         break;
                     }
                 default:
                     {
-                        string hourWallpaper = this.basePath + "\\img\\walls\\landscape\\landscape_" +
+                        string hourWallpaper = this.basePath + "/img/walls/landscape/landscape_" +
                                                this.stime.wHour + ".jpg";
                         this.bbuffer = this.doSunscapeEffect && File.Exists(hourWallpaper)
                                            ? this.Scale(
                                                new Bitmap(hourWallpaper))
                                            : this.Scale(
-                                               new Bitmap(this.basePath + "\\img\\wallpaperL.jpg"));
+                                               new Bitmap(this.basePath + "/img/wallpaperL.jpg"));
                         break;
                     }
             }
@@ -1402,7 +1402,7 @@ namespace Sunscape
                 XmlNode node = doc.SelectSingleNode("//rss/channel/item/yweather:condition", ns);
                 // The condition code names the icon file. A code with no matching png leaves
                 // now.png unchanged.
-                var weatherFile = this.basePath + "\\img\\wtr\\" + node.Attributes["code"].InnerText + ".png";
+                var weatherFile = this.basePath + "/img/wtr/" + node.Attributes["code"].InnerText + ".png";
 
                 this.weatherTemperature = int.Parse(node.Attributes["temp"].InnerText);
 
@@ -1428,7 +1428,7 @@ namespace Sunscape
                                  this.weatherGadget.OffY);
                     g.Dispose();
 
-                    weatherTempImage.Save(this.basePath + "\\img\\wtr\\now.png", ImageFormat.Png);
+                    weatherTempImage.Save(this.basePath + "/img/wtr/now.png", ImageFormat.Png);
                 }
             }
             catch
@@ -1770,9 +1770,9 @@ namespace Sunscape
             {
                 // now.png is loaded fresh on every run and set as Image before the gauge is first
                 // shown, so DisplayWeather finds an image when it paints.
-                if (File.Exists(this.basePath + "\\img\\wtr\\now.png"))
+                if (File.Exists(this.basePath + "/img/wtr/now.png"))
                 {
-                    var w = new Bitmap(this.basePath + "\\img\\wtr\\now.png");
+                    var w = new Bitmap(this.basePath + "/img/wtr/now.png");
 
                     this.weatherGauge.Image = w;
 
@@ -2166,7 +2166,7 @@ namespace Sunscape
             // method partway through with the earlier sections already applied; only posX failures
             // are caught.
             var xDoc = new XmlDocument();
-            xDoc.Load(this.basePath + "\\Sunscape.xml");
+            xDoc.Load(this.basePath + "/Sunscape.xml");
 
             // orientation is set only when config.Orientation is part of partialRead. Every
             // per-orientation section below builds its XPath from it.
@@ -2381,14 +2381,14 @@ namespace Sunscape
                     {
                         if (i == rejectPressurePoint)
                         {
-                            var reject = new Bitmap(this.basePath + "\\img\\ppts\\pp_reject.png");
+                            var reject = new Bitmap(this.basePath + "/img/ppts/pp_reject.png");
                             reject = this.Scale(reject);
 
                             this.pPoints[i].Image = reject;
                         }
                         else if (i == answerPressurePoint)
                         {
-                            var reject = new Bitmap(this.basePath + "\\img\\ppts\\pp_answer.png");
+                            var reject = new Bitmap(this.basePath + "/img/ppts/pp_answer.png");
                             reject = this.Scale(reject);
 
                             this.pPoints[i].Image = reject;
@@ -2397,7 +2397,7 @@ namespace Sunscape
                     else
                     {
                         // Normal points.
-                        var p = new Bitmap(this.basePath + "\\img\\ppts\\pp" + (i + 1) + ".png");
+                        var p = new Bitmap(this.basePath + "/img/ppts/pp" + (i + 1) + ".png");
                         p = this.Scale(p);
                         this.pPoints[i].Image = p;
                     }
@@ -2994,27 +2994,27 @@ namespace Sunscape
             {
                 case BatteryLevel.VeryLow:
                     {
-                        indicator = new Bitmap(this.basePath + "\\img\\bat\\verylow.png");
+                        indicator = new Bitmap(this.basePath + "/img/bat/verylow.png");
                         break;
                     }
                 case BatteryLevel.Low:
                     {
-                        indicator = new Bitmap(this.basePath + "\\img\\bat\\low.png");
+                        indicator = new Bitmap(this.basePath + "/img/bat/low.png");
                         break;
                     }
                 case BatteryLevel.Medium:
                     {
-                        indicator = new Bitmap(this.basePath + "\\img\\bat\\medium.png");
+                        indicator = new Bitmap(this.basePath + "/img/bat/medium.png");
                         break;
                     }
                 case BatteryLevel.High:
                     {
-                        indicator = new Bitmap(this.basePath + "\\img\\bat\\high.png");
+                        indicator = new Bitmap(this.basePath + "/img/bat/high.png");
                         break;
                     }
                 case BatteryLevel.VeryHigh:
                     {
-                        indicator = new Bitmap(this.basePath + "\\img\\bat\\veryhigh.png");
+                        indicator = new Bitmap(this.basePath + "/img/bat/veryhigh.png");
                         break;
                     }
             }
@@ -3062,7 +3062,7 @@ namespace Sunscape
         /// <param name="e"></param>
         private void DisplayTaskCount(object sender, PaintEventArgs e)
         {
-            var tasks = new Bitmap(this.basePath + "\\img\\msc\\tasks.png");
+            var tasks = new Bitmap(this.basePath + "/img/msc/tasks.png");
             tasks = this.Scale(tasks);
 
             Graphics g = Graphics.FromImage(tasks);
@@ -3090,7 +3090,7 @@ namespace Sunscape
         /// <param name="e"></param>
         private void DisplayEmailCount(object sender, PaintEventArgs e)
         {
-            var email = new Bitmap(this.basePath + "\\img\\msc\\email.png");
+            var email = new Bitmap(this.basePath + "/img/msc/email.png");
             email = this.Scale(email);
 
             Graphics g = Graphics.FromImage(email);
@@ -3117,7 +3117,7 @@ namespace Sunscape
         /// <param name="e"></param>
         private void DisplayMessCount(object sender, PaintEventArgs e)
         {
-            var mess = new Bitmap(this.basePath + "\\img\\msc\\mess.png");
+            var mess = new Bitmap(this.basePath + "/img/msc/mess.png");
             mess = this.Scale(mess);
 
             Graphics g = Graphics.FromImage(mess);
@@ -3144,7 +3144,7 @@ namespace Sunscape
         /// <param name="e"></param>
         private void DisplayMissedCalls(object sender, PaintEventArgs e)
         {
-            var calls = new Bitmap(this.basePath + "\\img\\msc\\calls.png");
+            var calls = new Bitmap(this.basePath + "/img/msc/calls.png");
             calls = this.Scale(calls);
 
             Graphics g = Graphics.FromImage(calls);
@@ -3190,27 +3190,27 @@ namespace Sunscape
             Bitmap indicator;
             if ((currentVolume >= interval[0] && currentVolume < interval[1]))
             {
-                indicator = new Bitmap(this.basePath + "\\img\\vol\\0.png");
+                indicator = new Bitmap(this.basePath + "/img/vol/0.png");
             }
             else if (currentVolume >= interval[1] && currentVolume < interval[2])
             {
-                indicator = new Bitmap(this.basePath + "\\img\\vol\\1.png");
+                indicator = new Bitmap(this.basePath + "/img/vol/1.png");
             }
             else if (currentVolume >= interval[2] && currentVolume < interval[3])
             {
-                indicator = new Bitmap(this.basePath + "\\img\\vol\\2.png");
+                indicator = new Bitmap(this.basePath + "/img/vol/2.png");
             }
             else if (currentVolume >= interval[3] && currentVolume < interval[4])
             {
-                indicator = new Bitmap(this.basePath + "\\img\\vol\\3.png");
+                indicator = new Bitmap(this.basePath + "/img/vol/3.png");
             }
             else if (currentVolume >= interval[4] && currentVolume < interval[5])
             {
-                indicator = new Bitmap(this.basePath + "\\img\\vol\\4.png");
+                indicator = new Bitmap(this.basePath + "/img/vol/4.png");
             }
             else
             {
-                indicator = new Bitmap(this.basePath + "\\img\\vol\\5.png");
+                indicator = new Bitmap(this.basePath + "/img/vol/5.png");
             }
 
             indicator = this.Scale(indicator);
@@ -3258,7 +3258,7 @@ namespace Sunscape
 
         private void DisplaySignal(object sender, PaintEventArgs e)
         {
-            var indicator = new Bitmap(this.basePath + "\\img\\msc\\signal.png");
+            var indicator = new Bitmap(this.basePath + "/img/msc/signal.png");
 
             indicator = this.Scale(indicator);
 

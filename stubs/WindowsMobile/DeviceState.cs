@@ -1,0 +1,61 @@
+// Stand-in: the device state that the phone's stand-ins read. Not the phone's code.
+using System;
+using System.Globalization;
+using System.IO;
+
+namespace Microsoft.WindowsMobile
+{
+    /// <summary>
+    /// The device state: a text file of name=value lines, named by DEVICE_STATE (default
+    /// stubs/device.txt), read afresh at each query so that a tester can edit it while the program
+    /// runs. A missing name means the device has none.
+    /// </summary>
+    internal static class DeviceState
+    {
+        public static string Get(string name)
+        {
+            foreach (string line in Lines())
+            {
+                int eq = line.IndexOf('=');
+                if (eq > 0 && string.Equals(line.Substring(0, eq).Trim(), name, StringComparison.OrdinalIgnoreCase))
+                {
+                    return line.Substring(eq + 1).Trim();
+                }
+            }
+            return null;
+        }
+
+        public static int GetInt(string name)
+        {
+            int value;
+            return int.TryParse(Get(name), NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : 0;
+        }
+
+        /// <summary>
+        /// True when any name starts with the prefix.
+        /// </summary>
+        public static bool Holds(string prefix)
+        {
+            foreach (string line in Lines())
+            {
+                if (line.Trim().StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        private static string[] Lines()
+        {
+            try
+            {
+                return File.ReadAllLines(Environment.GetEnvironmentVariable("DEVICE_STATE") ?? "stubs/device.txt");
+            }
+            catch (IOException)
+            {
+                return new string[0];
+            }
+        }
+    }
+}
