@@ -1,0 +1,21 @@
+#!/usr/bin/env bash
+# Builds if needed, then starts Sunscape on the device stand-in (stubs/): the weather stand-in on
+# 127.0.0.1, the dialer installed as /Windows/cprog.exe, the device state and http_proxy set. On the
+# current DISPLAY, or under xvfb-run at 240x320x24 when there is none.
+# `./run.sh test` builds and runs the tests instead, under xvfb-run.
+set -e
+cd "$(dirname "$0")"
+dotnet build -nologo -v q
+install -D -m 755 stubs/cprog.exe /Windows/cprog.exe
+export MONO_IOMAP=all
+screen=(xvfb-run -a -s "-screen 0 240x320x24")
+if [ "$1" = test ]; then
+    exec "${screen[@]}" dotnet test --no-build -nologo --logger "console;verbosity=normal"
+fi
+export DEVICE_STATE=${DEVICE_STATE:-$PWD/stubs/device.txt}
+port=${WEATHER_PORT:-8765}
+python3 stubs/weather.py "$port" &
+trap 'kill $!' EXIT
+export http_proxy=http://127.0.0.1:$port
+[ -n "$DISPLAY" ] && screen=()
+"${screen[@]}" mono src/bin/Debug/net48/Sunscape.exe
