@@ -91,6 +91,7 @@ namespace Sunscape
 
 		private void splash_Key(object sender, System.Windows.Forms.KeyEventArgs e)
 		{
+			SunscapeMain.SetFullScreen(false);
 			Saver.SunscapeProc.Kill();
 		}
 

@@ -77,6 +77,7 @@ namespace Sunscape
 
         // Requires refresh of the screen.
         private const config CONFIG_SCREEN_REFRESH = config.Orientation |
+                                                     config.Phone |
                                                      config.Pressure |
                                                      config.Clock |
                                                      config.Alarm |
@@ -683,8 +684,7 @@ namespace Sunscape
         {
             // Rotation is detected at paint time. The bounds are taken again and the
             // screen-related settings are reloaded for the new orientation. CONFIG_SCREEN_REFRESH
-            // leaves out General, Phone and Locale, so the phone text keeps the layout read for
-            // the previous orientation.
+            // leaves out General and Locale.
             if (SystemState.DisplayRotation != this.screenRotation) // Orientation update.
             {
                 this.screenRight = Screen.PrimaryScreen.Bounds.Right;
@@ -1009,6 +1009,7 @@ namespace Sunscape
                 this.callsGauge.Invalidate();
                 this.weatherGauge.Invalidate();
                 this.signalGauge.Invalidate();
+                this.messGauge.Invalidate();
 
                 // The flag is cleared after one pass, so this runs once per hour change, call
                 // start or call end.
@@ -1311,7 +1312,7 @@ namespace Sunscape
                     // answer and reject images are chosen.
                     phoneRinging = true;
                     doGaugeInvalidate = true;
-                    this.Invoke(read, new object[] {config.Pressure});
+                    this.Invoke(read, new object[] {config.Orientation | config.Pressure});
 
                     this.Invoke(invalidateDel);
                 }
@@ -1325,7 +1326,7 @@ namespace Sunscape
                     phoneRinging = false;
                     doGaugeInvalidate = true;
 
-                    this.Invoke(read, new object[] {config.Pressure});
+                    this.Invoke(read, new object[] {config.Orientation | config.Pressure});
 
                     this.Invoke(invalidateDel);
                 }
@@ -1516,7 +1517,7 @@ namespace Sunscape
                                         {
                                             if (doHumanTime)
                                             {
-                                                if (j == (this.stime.wDayOfWeek + 1))
+                                                if (j == (this.stime.wDayOfWeek + 1) % 7)
                                                 {
                                                     sb.Append(i8n_tomorrow);
                                                     break;
@@ -1672,8 +1673,8 @@ namespace Sunscape
                                 }
                             case 'o':
                                 {
-                                    // The zero-based month number: March gives 2.
-                                    sb.Append(nextAppointment.Start.Month - 1);
+                                    // The month's number: March gives 3.
+                                    sb.Append(nextAppointment.Start.Month);
                                     break;
                                 }
                             case 'm': // Minute with zero
@@ -1691,7 +1692,7 @@ namespace Sunscape
                                     {
                                         // DayOfWeek also counts from Sunday = 0, matching
                                         // wDayOfWeek and the order of i8n_daysOfWeek.
-                                        if ((int) nextAppointment.Start.DayOfWeek == this.stime.wDayOfWeek + 1)
+                                        if ((int) nextAppointment.Start.DayOfWeek == (this.stime.wDayOfWeek + 1) % 7)
                                         {
                                             sb.Append(i8n_tomorrow);
                                         }
@@ -2058,14 +2059,14 @@ namespace Sunscape
                             sb.Append(this.stime.wMinute.ToString());
                         break;
                     case 'i':
-                        // pm only for hours 13 to 23; hours 0 to 12 give am. 'I' does the same in
+                        // pm for hours 12 to 23; hours 0 to 11 give am. 'I' does the same in
                         // capitals.
-                        if (int.Parse(this.stime.wHour.ToString()) > 12) sb.Append("pm");
+                        if (int.Parse(this.stime.wHour.ToString()) >= 12) sb.Append("pm");
                         else
                             sb.Append("am");
                         break;
                     case 'I':
-                        if (int.Parse(this.stime.wHour.ToString()) > 12) sb.Append("PM");
+                        if (int.Parse(this.stime.wHour.ToString()) >= 12) sb.Append("PM");
                         else
                             sb.Append("AM");
                         break;
@@ -2127,17 +2128,16 @@ namespace Sunscape
             // 200 and numPresses 75 give 75 / 20 + 0.5 = 4.25, so no is 4.
             int no = (int) (numPresses/(this.pressurePoint/10.0F) + .5F);
 
-            // Only pPoints[1] to pPoints[9] are toggled here. pPoints[i + 1] shows while i + 1 <
-            // no, so no = 4 shows pPoints[1] to pPoints[3].
-            for (int i = 0; i < 9; i++)
+            // pPoints[i] shows while i < no, so no = 4 shows pPoints[0] to pPoints[3].
+            for (int i = 0; i < 10; i++)
             {
-                if (i + 1 < no)
+                if (i < no)
                 {
-                    if (!this.pPoints[i + 1].Visible)
-                        this.pPoints[i + 1].Visible = true;
+                    if (!this.pPoints[i].Visible)
+                        this.pPoints[i].Visible = true;
                 }
-                else if (this.pPoints[i + 1].Visible)
-                    this.pPoints[i + 1].Visible = false;
+                else if (this.pPoints[i].Visible)
+                    this.pPoints[i].Visible = false;
             }
         }
 
