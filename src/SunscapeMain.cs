@@ -1838,11 +1838,11 @@ namespace Sunscape
                 this.volumeGauge.Invalidate();
             }
 
-            // Hidden when the count drops to 0 or the feature is off; otherwise repainted only
-            // when the count changes.
+            // Hidden when the count drops to 0 or the feature is off; otherwise shown and repainted
+            // when the count changes or the gauge is hidden.
             if (this.doTasks && SystemState.TasksActive > 0)
             {
-                if (this.taskCount != SystemState.TasksActive)
+                if (this.taskCount != SystemState.TasksActive || !this.taskGauge.Visible)
                 {
                     this.taskCount = SystemState.TasksActive;
 
@@ -1860,7 +1860,7 @@ namespace Sunscape
 
             if (this.doEmail && SystemState.MessagingTotalEmailUnread > 0)
             {
-                if (this.emailCount != SystemState.MessagingTotalEmailUnread)
+                if (this.emailCount != SystemState.MessagingTotalEmailUnread || !this.emailGauge.Visible)
                 {
                     this.emailCount = SystemState.MessagingTotalEmailUnread;
 
@@ -1881,7 +1881,7 @@ namespace Sunscape
                 // Unread MMS and SMS are summed into one count.
                 if (this.doMess && (SystemState.MessagingMmsUnread + SystemState.MessagingSmsUnread > 0))
                 {
-                    if (this.messCount != SystemState.MessagingMmsUnread + SystemState.MessagingSmsUnread)
+                    if (this.messCount != SystemState.MessagingMmsUnread + SystemState.MessagingSmsUnread || !this.messGauge.Visible)
                     {
                         this.messCount = SystemState.MessagingMmsUnread + SystemState.MessagingSmsUnread;
 
@@ -1910,7 +1910,7 @@ namespace Sunscape
             {
                 if (this.doCalls && SystemState.PhoneMissedCalls > 0)
                 {
-                    if (this.callsCount != SystemState.PhoneMissedCalls)
+                    if (this.callsCount != SystemState.PhoneMissedCalls || !this.callsGauge.Visible)
                     {
                         this.callsCount = SystemState.PhoneMissedCalls;
 
