@@ -1,0 +1,227 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Sunscape.Tests
+{
+    /// <summary>
+    /// The device the tests drive: its state, what the stand-ins print, the weather stand-in and
+    /// the screen.
+    /// </summary>
+    internal static class Device
+    {
+        public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string Repo = Path.GetFullPath(Path.Combine(Bin, "../../../.."));
+        public static readonly string Dir = Path.Combine(Path.GetTempPath(), "sunscape-tests-" + Process.GetCurrentProcess().Id);
+        public static readonly string State = Path.Combine(Dir, "device.txt");
+        public static readonly string LogFile = Path.Combine(Dir, "device.log");
+        public static readonly string Proxy;
+
+        /// <summary>
+        /// The state every test starts from: each gauge has a count, and a connection exists.
+        /// </summary>
+        public static readonly string[] Base =
+        {
+            "BatteryLifePercent=100", "PhoneSignalStrength=100", "ConnectionsCount=1", "TasksActive=2",
+            "MessagingTotalEmailUnread=3", "MessagingSmsUnread=1", "MessagingMmsUnread=1", "PhoneMissedCalls=1",
+            @"HKCU\ControlPanel\Volume\Ringer=4294967295", "PhoneIncomingCallerNumber=555-0123",
+            "Contact.7.FirstName=Ada", "Contact.7.MiddleName=King", "Contact.7.LastName=Lovelace",
+            "Contact.7.Nickname=Countess", "Contact.7.Title=Lady"
+        };
+
+        static Device()
+        {
+            Directory.CreateDirectory(Dir);
+            File.WriteAllText(Path.Combine(Dir, "weather.txt"), "UKXX0085 28 50\n");
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint) listener.LocalEndpoint).Port;
+            listener.Stop();
+            Process weather = Process.Start(new ProcessStartInfo("python3",
+                string.Format("{0}/stubs/weather.py {1} {2}/weather.txt", Repo, port, Dir)) { UseShellExecute = false });
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => weather.Kill();
+            Proxy = "http://127.0.0.1:" + port;
+            Until(() => Connects(port));
+            Environment.SetEnvironmentVariable("DEVICE_STATE", State);
+            Environment.SetEnvironmentVariable("DEVICE_LOG", LogFile);
+            Environment.SetEnvironmentVariable("http_proxy", Proxy);
+        }
+
+        public static string Log
+        {
+            get { return File.Exists(LogFile) ? File.ReadAllText(LogFile) : string.Empty; }
+        }
+
+        /// <summary>
+        /// Writes the state: the base lines, then these, which win over a base line of the same name.
+        /// </summary>
+        public static void SetState(params string[] lines)
+        {
+            WriteState(State, lines);
+        }
+
+        public static void WriteState(string path, string[] lines)
+        {
+            var names = lines.Select(l => l.Split('=')[0]).ToList();
+            File.WriteAllLines(path, Base.Where(l => !names.Contains(l.Split('=')[0])).Concat(lines));
+        }
+
+        /// <summary>
+        /// Presses keys through the native stand-in's key file.
+        /// </summary>
+        public static void Press(string codes)
+        {
+            File.WriteAllText(Path.Combine(Dir, "keys.txt"), codes);
+        }
+
+        public static void Until(Func<bool> condition, int seconds = 10)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.Elapsed.TotalSeconds > seconds)
+                {
+                    throw new TimeoutException("waited " + seconds + " s in vain");
+                }
+                Thread.Sleep(50);
+            }
+        }
+
+        public static void Xdotool(string args, string display = null)
+        {
+            var info = new ProcessStartInfo("xdotool", args) { UseShellExecute = false };
+            if (display != null)
+            {
+                info.EnvironmentVariables["DISPLAY"] = display;
+            }
+            Process.Start(info).WaitForExit();
+        }
+
+        private static bool Connects(int port)
+        {
+            try
+            {
+                new TcpClient("127.0.0.1", port).Close();
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Sunscape.exe run as a child process on the device stand-in, from a copy of the build on a
+    /// screen of its own, for the jobs that end the process.
+    /// </summary>
+    internal sealed class Child : IDisposable
+    {
+        private static int nextDisplay = 20;
+        public readonly string Dir;
+        public readonly string Display;
+        public readonly Process Program;
+        private readonly Process screen;
+
+        /// <param name="state">the state's lines; null makes the state a pipe that the device never answers</param>
+        /// <param name="settings">changes Sunscape.xml's text</param>
+        public Child(string[] state, Func<string, string> settings = null)
+        {
+            while (File.Exists("/tmp/.X" + nextDisplay + "-lock"))
+            {
+                nextDisplay++;
+            }
+            this.Dir = Path.Combine(Device.Dir, "child" + nextDisplay);
+            this.Display = ":" + nextDisplay++;
+            this.screen = Process.Start(new ProcessStartInfo("Xvfb", this.Display + " -screen 0 240x320x24 -nolisten tcp") { UseShellExecute = false, RedirectStandardError = true });
+            Copy(Device.Bin, this.Dir);
+            string xml = Path.Combine(this.Dir, "Sunscape.xml");
+            File.WriteAllText(xml, (settings ?? (s => s))(File.ReadAllText(xml)));
+            string statePath = Path.Combine(this.Dir, "device.txt");
+            if (state == null)
+            {
+                Process.Start("mkfifo", statePath).WaitForExit();
+            }
+            else
+            {
+                Device.WriteState(statePath, state);
+            }
+            Device.Until(() => File.Exists("/tmp/.X11-unix/X" + this.Display.Substring(1)));
+
+            var info = new ProcessStartInfo("mono", Path.Combine(this.Dir, "Sunscape.exe")) { UseShellExecute = false, RedirectStandardOutput = true };
+            info.EnvironmentVariables["DISPLAY"] = this.Display;
+            info.EnvironmentVariables["DEVICE_STATE"] = statePath;
+            info.EnvironmentVariables["DEVICE_LOG"] = Path.Combine(this.Dir, "device.log");
+            info.EnvironmentVariables["http_proxy"] = Device.Proxy;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            this.Program = Process.Start(info);
+            this.Program.OutputDataReceived += (s, e) => { };
+            this.Program.BeginOutputReadLine();
+        }
+
+        public string Log
+        {
+            get
+            {
+                string path = Path.Combine(this.Dir, "device.log");
+                return File.Exists(path) ? File.ReadAllText(path) : string.Empty;
+            }
+        }
+
+        public void State(params string[] lines)
+        {
+            Device.WriteState(Path.Combine(this.Dir, "device.txt"), lines);
+        }
+
+        /// <summary>
+        /// Waits until the lock screen has started, then gives the input until the program ends.
+        /// </summary>
+        public bool EndsOn(string xdotool, int seconds = 20)
+        {
+            Device.Until(() => this.Log.Contains("SetWindowsHookEx"));
+            var watch = Stopwatch.StartNew();
+            while (watch.Elapsed.TotalSeconds < seconds)
+            {
+                if (xdotool != null)
+                {
+                    Device.Xdotool(xdotool, this.Display);
+                }
+                if (this.Program.WaitForExit(500))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public void Dispose()
+        {
+            if (!this.Program.HasExited)
+            {
+                this.Program.Kill();
+            }
+            this.screen.Kill();
+            this.screen.WaitForExit();
+        }
+
+        private static void Copy(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from))
+            {
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
+            }
+            foreach (string dir in Directory.GetDirectories(from))
+            {
+                Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
+            }
+        }
+    }
+}
