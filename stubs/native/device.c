@@ -121,6 +121,22 @@ static void send_key(const char *from, int vk, int up)
         result ? "swallowed by the hook" : "reached the system");
 }
 
+typedef struct {
+    int keys[64], count;
+} KEYS;
+
+/* Presses each key through the hook. It runs on a thread of its own that ends with the presses,
+ * since Mono takes a thread that calls the hook for one of the program's and waits for it at exit. */
+static void *press(void *arg)
+{
+    KEYS *keys = arg;
+    for (int i = 0; i < keys->count; i++) {
+        send_key("pressed", keys->keys[i], 0);
+        send_key("pressed", keys->keys[i], 1);
+    }
+    return NULL;
+}
+
 /* Presses the keys a tester writes to keys.txt beside the state, then empties the file. */
 static void *key_file(void *unused)
 {
@@ -130,18 +146,17 @@ static void *key_file(void *unused)
     snprintf(path, sizeof path, "%.*skeys.txt", slash ? (int) (slash - state + 1) : 0, state);
     for (;;) {
         FILE *f = fopen(path, "r+");
-        int keys[64], count = 0, vk;
+        KEYS keys = {{0}, 0};
+        pthread_t presser;
         if (f) {
-            while (count < 64 && fscanf(f, "%d", &vk) == 1)
-                keys[count++] = vk;
-            if (count && ftruncate(fileno(f), 0) != 0)
-                count = 0;
+            while (keys.count < 64 && fscanf(f, "%d", &keys.keys[keys.count]) == 1)
+                keys.count++;
+            if (keys.count && ftruncate(fileno(f), 0) != 0)
+                keys.count = 0;
             fclose(f);
         }
-        for (int i = 0; i < count; i++) {
-            send_key("pressed", keys[i], 0);
-            send_key("pressed", keys[i], 1);
-        }
+        if (keys.count && pthread_create(&presser, NULL, press, &keys) == 0)
+            pthread_join(presser, NULL);
         usleep(200000);
     }
     return unused;
