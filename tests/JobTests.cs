@@ -171,7 +171,9 @@ namespace Sunscape.Tests
         {
             using (var child = new Child(Device.Base))
             {
-                Assert.True(child.EndsOn(string.Join(" ", Enumerable.Range(0, 30).Select(i => "mousemove " + (20 + i * 6) + " 150"))));
+                // A key the hook swallowed before does not keep the process alive.
+                File.WriteAllText(Path.Combine(child.Dir, "keys.txt"), "65");
+                Assert.True(child.EndsOn(string.Join(" ", Enumerable.Range(0, 30).Select(i => "mousemove " + (20 + i * 6) + " 150 sleep 0.02"))));
                 Assert.Contains("ShowWindow: the taskbar (HHTaskBar) shown", child.Log);
             }
         }
@@ -201,7 +203,7 @@ namespace Sunscape.Tests
             using (var child = new Child(Device.Base.Concat(new[] { "PhoneIncomingCall=true", "PhoneActiveCallCount=1" }).ToArray()))
             {
                 // Five tenths of the pressure reach the answer point (3) and not the reject point (8).
-                string gesture = "mousemove 20 100 mousedown 1 " + string.Join(" ", Enumerable.Range(0, 10).Select(i => "mousemove " + (30 + i * 10) + " 100")) + " sleep 0.3 mouseup 1 sleep 3";
+                string gesture = "mousemove 20 100 mousedown 1 " + string.Join(" ", Enumerable.Range(0, 10).Select(i => "mousemove " + (30 + i * 10) + " 100 sleep 0.02")) + " sleep 0.3 mouseup 1 sleep 3";
                 Assert.True(child.EndsOn(gesture, 30));
                 Assert.Contains("keybd_event: key 114 down reached the system", child.Log);
                 Assert.Contains("dialer started", child.Log);
