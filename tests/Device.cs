@@ -94,14 +94,17 @@ namespace Sunscape.Tests
             }
         }
 
-        public static void Xdotool(string args, string display = null)
+        /// <summary>
+        /// Runs xdotool and gives what it printed.
+        /// </summary>
+        public static string Xdotool(string args, string display = null)
         {
-            var info = new ProcessStartInfo("xdotool", args) { UseShellExecute = false };
+            var info = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true };
             if (display != null)
             {
                 info.EnvironmentVariables["DISPLAY"] = display;
             }
-            Process.Start(info).WaitForExit();
+            return Process.Start(info).StandardOutput.ReadToEnd();
         }
 
         private static bool Connects(int port)

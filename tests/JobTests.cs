@@ -282,12 +282,7 @@ namespace Sunscape.Tests
             using (var child = new Child(Device.Base, xml => xml.Replace("<color>#FFFFFF</color>", "<color>#FFF</color>")))
             {
                 Device.Until(() => child.Log.Contains("ShowWindow: the taskbar (HHTaskBar) shown"), 20);
-                Device.Until(() =>
-                {
-                    var search = new System.Diagnostics.ProcessStartInfo("xdotool", "search --name Oops") { UseShellExecute = false, RedirectStandardOutput = true };
-                    search.EnvironmentVariables["DISPLAY"] = child.Display;
-                    return System.Diagnostics.Process.Start(search).StandardOutput.ReadToEnd().Trim().Length > 0;
-                });
+                Device.Until(() => Device.Xdotool("search --name Oops", child.Display).Trim().Length > 0);
             }
         }
 
