@@ -928,8 +928,9 @@ namespace Sunscape
                 
                 if (this.appointmentText.centered)
                 {
-                    // multipleAppointmentStrings stays null until UpdateOfficeSafe builds it with
-                    // posX 0, and until then the centered layout draws nothing.
+                    // multipleAppointmentStrings is null until UpdateOfficeSafe builds it with
+                    // posX 0, and again when there is no next appointment; then the centered
+                    // layout draws nothing.
                     if (this.multipleAppointmentStrings != null)
                     {
                         j = 0;
@@ -1759,6 +1760,7 @@ namespace Sunscape
                 catch
                 {
                     // No appointments.
+                    this.multipleAppointmentStrings = null;
                     if (this.appointment != string.Empty)
                     {
                         this.appointment = string.Empty;

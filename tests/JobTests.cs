@@ -134,7 +134,7 @@ namespace Sunscape.Tests
             Device.Until(() => string.Join("|", (string[]) this.Get("multipleAppointmentStrings") ?? new string[0]) == "Dentist|Tomorrow 9:30|High Street");
 
             Device.SetState();
-            Device.Until(() => (string) this.Get("appointment") == string.Empty);
+            Device.Until(() => (string) this.Get("appointment") == string.Empty && this.Get("multipleAppointmentStrings") == null);
         }
 
         [Fact]
