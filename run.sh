@@ -7,7 +7,6 @@ set -e
 cd "$(dirname "$0")"
 dotnet build -nologo -v q
 install -D -m 755 stubs/cprog.exe /Windows/cprog.exe
-export MONO_IOMAP=all
 screen=(xvfb-run -a -s "-screen 0 240x320x24")
 if [ "$1" = test ]; then
     exec "${screen[@]}" dotnet test --no-build -nologo --logger "console;verbosity=normal"

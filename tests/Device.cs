@@ -163,7 +163,6 @@ namespace Sunscape.Tests
             info.EnvironmentVariables["DEVICE_STATE"] = statePath;
             info.EnvironmentVariables["DEVICE_LOG"] = Path.Combine(this.Dir, "device.log");
             info.EnvironmentVariables["http_proxy"] = Device.Proxy;
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
             this.Program = Process.Start(info);
             this.Program.OutputDataReceived += (s, e) => { };
             this.Program.BeginOutputReadLine();
