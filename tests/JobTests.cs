@@ -200,7 +200,7 @@ namespace Sunscape.Tests
         [Fact]
         public void Job12_TheSliderAnswersACall()
         {
-            using (var child = new Child(Device.Base.Concat(new[] { "PhoneIncomingCall=true", "PhoneActiveCallCount=1" }).ToArray()))
+            using (var child = new Child(new[] { "PhoneIncomingCall=true", "PhoneActiveCallCount=1" }))
             {
                 // Five tenths of the pressure reach the answer point (3) and not the reject point (8).
                 string gesture = "mousemove 20 100 mousedown 1 " + string.Join(" ", Enumerable.Range(0, 10).Select(i => "mousemove " + (30 + i * 10) + " 100 sleep 0.02")) + " sleep 0.3 mouseup 1 sleep 3";
@@ -244,7 +244,7 @@ namespace Sunscape.Tests
         {
             Device.Until(() => DateTime.Now.Second < 45, 20);
             DateTime now = DateTime.Now;
-            using (var child = new Child(Device.Base.Concat(Alarm(0, 1, now.Hour * 60 + now.Minute, 127, "Now")).ToArray()))
+            using (var child = new Child(Alarm(0, 1, now.Hour * 60 + now.Minute, 127, "Now")))
             {
                 Assert.True(child.EndsOn(null, 10));
                 Assert.Contains("ShowWindow: the taskbar (HHTaskBar) shown", child.Log);
