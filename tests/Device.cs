@@ -127,7 +127,6 @@ namespace Sunscape.Tests
     /// </summary>
     internal sealed class Child : IDisposable
     {
-        private static int nextDisplay = 20;
         public readonly string Dir;
         public readonly string Display;
         public readonly Process Program;
@@ -137,13 +136,11 @@ namespace Sunscape.Tests
         /// <param name="settings">changes Sunscape.xml's text</param>
         public Child(string[] state, Func<string, string> settings = null)
         {
-            while (File.Exists("/tmp/.X" + nextDisplay + "-lock"))
-            {
-                nextDisplay++;
-            }
-            this.Dir = Path.Combine(Device.Dir, "child" + nextDisplay);
-            this.Display = ":" + nextDisplay++;
-            this.screen = Process.Start(new ProcessStartInfo("Xvfb", this.Display + " -screen 0 240x320x24 -nolisten tcp") { UseShellExecute = false, RedirectStandardError = true });
+            // Xvfb picks a free display and writes its number once it takes connections. Without
+            // -noreset it may reset while the program's first connection is pending and drop it.
+            this.screen = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -noreset -screen 0 240x320x24 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            this.Display = ":" + this.screen.StandardOutput.ReadLine();
+            this.Dir = Path.Combine(Device.Dir, "child" + this.screen.Id);
             Copy(Device.Bin, this.Dir);
             string xml = Path.Combine(this.Dir, "Sunscape.xml");
             File.WriteAllText(xml, (settings ?? (s => s))(File.ReadAllText(xml)));
@@ -156,7 +153,6 @@ namespace Sunscape.Tests
             {
                 Device.WriteState(statePath, state);
             }
-            Device.Until(() => File.Exists("/tmp/.X11-unix/X" + this.Display.Substring(1)));
 
             var info = new ProcessStartInfo("mono", Path.Combine(this.Dir, "Sunscape.exe")) { UseShellExecute = false, RedirectStandardOutput = true };
             info.EnvironmentVariables["DISPLAY"] = this.Display;
