@@ -7,7 +7,8 @@ set -e
 cd "$(dirname "$0")"
 dotnet build -nologo -v q
 install -D -m 755 stubs/cprog.exe /Windows/cprog.exe
-screen=(xvfb-run -a -s "-screen 0 240x320x24")
+# Without -noreset, Xvfb may reset while the program's first connection is pending and drop it.
+screen=(xvfb-run -a -s "-screen 0 240x320x24 -noreset")
 if [ "$1" = test ]; then
     exec "${screen[@]}" dotnet test --no-build -nologo --logger "console;verbosity=normal"
 fi
