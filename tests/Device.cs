@@ -25,11 +25,13 @@ namespace Sunscape.Tests
         public static readonly string Proxy;
 
         /// <summary>
-        /// The state every test starts from: each gauge has a count, and a connection exists.
+        /// The state every test starts from: each gauge has a count. A connection is added only for
+        /// the program in this process (SetState), so a child makes no weather request: Mono may
+        /// abort or hang at exit while one is under way.
         /// </summary>
         public static readonly string[] Base =
         {
-            "BatteryLifePercent=100", "PhoneSignalStrength=100", "ConnectionsCount=1", "TasksActive=2",
+            "BatteryLifePercent=100", "PhoneSignalStrength=100", "TasksActive=2",
             "MessagingTotalEmailUnread=3", "MessagingSmsUnread=1", "MessagingMmsUnread=1", "PhoneMissedCalls=1",
             @"HKCU\ControlPanel\Volume\Ringer=4294967295", "PhoneIncomingCallerNumber=555-0123",
             "Contact.7.FirstName=Ada", "Contact.7.MiddleName=King", "Contact.7.LastName=Lovelace",
@@ -60,11 +62,12 @@ namespace Sunscape.Tests
         }
 
         /// <summary>
-        /// Writes the state: the base lines, then these, which win over a base line of the same name.
+        /// Writes the state: the base lines, then these, which win over a line of the same name, then
+        /// a connection, so that the weather is fetched.
         /// </summary>
         public static void SetState(params string[] lines)
         {
-            WriteState(State, lines);
+            WriteState(State, lines.Concat(new[] { "ConnectionsCount=1" }).ToArray());
         }
 
         public static void WriteState(string path, string[] lines)
