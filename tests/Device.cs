@@ -48,7 +48,12 @@ namespace Sunscape.Tests
             listener.Stop();
             Process weather = Process.Start(new ProcessStartInfo("python3",
                 string.Format("{0}/stubs/weather.py {1} {2}/weather.txt", Repo, port, Dir)) { UseShellExecute = false });
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => weather.Kill();
+            // The tests run in an application domain of their own, which gets no ProcessExit.
+            AppDomain.CurrentDomain.DomainUnload += (s, e) =>
+            {
+                weather.Kill();
+                Directory.Delete(Dir, true);
+            };
             Proxy = "http://127.0.0.1:" + port;
             Until(() => Connects(port));
             Environment.SetEnvironmentVariable("DEVICE_STATE", State);
