@@ -22,7 +22,6 @@ namespace Sunscape.Tests
         public static readonly string Dir = Path.Combine(Path.GetTempPath(), "sunscape-tests-" + Process.GetCurrentProcess().Id);
         public static readonly string State = Path.Combine(Dir, "device.txt");
         public static readonly string LogFile = Path.Combine(Dir, "device.log");
-        public static readonly string Proxy;
 
         /// <summary>
         /// The state every test starts from: each gauge has a count. A connection is added only for
@@ -54,11 +53,10 @@ namespace Sunscape.Tests
                 weather.Kill();
                 Directory.Delete(Dir, true);
             };
-            Proxy = "http://127.0.0.1:" + port;
             Until(() => Connects(port));
             Environment.SetEnvironmentVariable("DEVICE_STATE", State);
             Environment.SetEnvironmentVariable("DEVICE_LOG", LogFile);
-            Environment.SetEnvironmentVariable("http_proxy", Proxy);
+            Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + port);
         }
 
         public static string Log
@@ -166,7 +164,6 @@ namespace Sunscape.Tests
             info.EnvironmentVariables["DISPLAY"] = this.Display;
             info.EnvironmentVariables["DEVICE_STATE"] = statePath;
             info.EnvironmentVariables["DEVICE_LOG"] = Path.Combine(this.Dir, "device.log");
-            info.EnvironmentVariables["http_proxy"] = Device.Proxy;
             this.Program = Process.Start(info);
             this.Program.OutputDataReceived += (s, e) => { };
             this.Program.BeginOutputReadLine();
