@@ -229,7 +229,8 @@ namespace Sunscape.Tests
         [Fact]
         public void TheNextAlarmAcrossMidnightAndTheWeeksEnd()
         {
-            Device.Until(() => DateTime.Now.Second < 50 && DateTime.Now.TimeOfDay.TotalMinutes >= 1 && DateTime.Now.TimeOfDay.TotalMinutes < 1439, 70);
+            // The alarms lie a minute either side of now, in one day: from 23:58:50 that is 130 s away.
+            Device.Until(() => DateTime.Now.Second < 50 && DateTime.Now.TimeOfDay.TotalMinutes >= 1 && DateTime.Now.TimeOfDay.TotalMinutes < 1439, 130);
             DateTime now = DateTime.Now;
             int minute = now.Hour * 60 + now.Minute;
             int today = 1 << (int) now.DayOfWeek;
