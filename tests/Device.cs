@@ -73,10 +73,17 @@ namespace Sunscape.Tests
             WriteState(State, lines.Concat(new[] { "ConnectionsCount=1" }).ToArray());
         }
 
+        /// <summary>
+        /// Writes a state file, sharing it as the device state's reader does: Mono lets a reader
+        /// and a writer in one process meet only when both share reading and writing.
+        /// </summary>
         public static void WriteState(string path, string[] lines)
         {
             var names = lines.Select(l => l.Split('=')[0]).ToList();
-            File.WriteAllLines(path, Base.Where(l => !names.Contains(l.Split('=')[0])).Concat(lines));
+            using (var writer = new StreamWriter(new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite)))
+            {
+                Array.ForEach(Base.Where(l => !names.Contains(l.Split('=')[0])).Concat(lines).ToArray(), writer.WriteLine);
+            }
         }
 
         /// <summary>

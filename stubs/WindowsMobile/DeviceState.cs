@@ -46,11 +46,19 @@ namespace Microsoft.WindowsMobile
             return false;
         }
 
+        /// <summary>
+        /// Reads the lines, sharing the file for writing, so that a writer in this process, such as
+        /// a test, may write it meanwhile.
+        /// </summary>
         private static string[] Lines()
         {
             try
             {
-                return File.ReadAllLines(Environment.GetEnvironmentVariable("DEVICE_STATE") ?? "stubs/device.txt");
+                string path = Environment.GetEnvironmentVariable("DEVICE_STATE") ?? "stubs/device.txt";
+                using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    return reader.ReadToEnd().Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
+                }
             }
             catch (IOException)
             {
