@@ -214,6 +214,12 @@ namespace Sunscape
 
         #region Phone
 
+        /// <summary>
+        /// Watches for an incoming call while phone handling is off. Held here, so that the
+        /// garbage collector does not take it and stop its Changed event.
+        /// </summary>
+        private SystemState incomingCall;
+
         private string phoneCallString;
 
         private ScreenText phoneText;
@@ -643,8 +649,8 @@ namespace Sunscape
             }
             else // If we are not handling phone calls, we still want to quit Sunscape on incoming call.
             {
-                SystemState incomingCall = new SystemState(SystemProperty.PhoneIncomingCall);
-                incomingCall.Changed += this.QuitOnIncomingCall;
+                this.incomingCall = new SystemState(SystemProperty.PhoneIncomingCall);
+                this.incomingCall.Changed += this.QuitOnIncomingCall;
             }
 
             pressureBar = new Thread(this.UpdatePressurePoints) {Name = "Pressure Points Thread", IsBackground = true};

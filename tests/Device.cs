@@ -171,6 +171,8 @@ namespace Sunscape.Tests
             info.EnvironmentVariables["DISPLAY"] = this.Display;
             info.EnvironmentVariables["DEVICE_STATE"] = statePath;
             info.EnvironmentVariables["DEVICE_LOG"] = Path.Combine(this.Dir, "device.log");
+            // A small nursery: the collector runs every few seconds, as in a phone's small memory.
+            info.EnvironmentVariables["MONO_GC_PARAMS"] = "nursery-size=256k";
             this.Program = Process.Start(info);
             this.Program.OutputDataReceived += (s, e) => { };
             this.Program.BeginOutputReadLine();

@@ -216,6 +216,7 @@ namespace Sunscape.Tests
         {
             using (var child = new Child(Device.Base, xml => xml.Replace("<phone>\n    <portrait>\n      <enabled>true", "<phone>\n    <portrait>\n      <enabled>false")))
             {
+                // The collector runs in these seconds: the program must hold the call's watcher.
                 Assert.False(child.EndsOn(null, 3));
                 child.State("PhoneIncomingCall=true");
                 Assert.True(child.Program.WaitForExit(10000));

@@ -1,6 +1,5 @@
 // Stand-in for the phone's Microsoft.WindowsMobile.Status: its values come from the device state.
 using System;
-using System.Collections.Generic;
 using System.Threading;
 using Microsoft.WindowsMobile.PocketOutlook;
 
@@ -35,13 +34,11 @@ namespace Microsoft.WindowsMobile.Status
 
     /// <summary>
     /// The device's state by name. An instance watches one property and raises Changed when its
-    /// value changes, polled about once a second for as long as the program runs.
+    /// value changes, polled about once a second for as long as the program holds the instance:
+    /// as on the device, a watcher that the garbage collector takes no longer raises Changed.
     /// </summary>
     public class SystemState
     {
-        // Keeps the watchers' timers alive.
-        private static readonly List<SystemState> Watchers = new List<SystemState>();
-
         private readonly SystemProperty property;
         private readonly Timer timer;
         private string last;
@@ -50,11 +47,13 @@ namespace Microsoft.WindowsMobile.Status
         {
             this.property = property;
             this.last = DeviceState.Get(property.ToString());
-            lock (Watchers)
-            {
-                Watchers.Add(this);
-            }
-            this.timer = new Timer(this.Poll, null, 1000, 1000);
+            // The timer holds the watcher weakly, so it does not keep the watcher alive.
+            this.timer = new Timer(Poll, new WeakReference(this), 1000, 1000);
+        }
+
+        ~SystemState()
+        {
+            this.timer.Dispose();
         }
 
         public event ChangeEventHandler Changed;
@@ -178,18 +177,23 @@ namespace Microsoft.WindowsMobile.Status
             return value == "1" || string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
         }
 
-        private void Poll(object unused)
+        private static void Poll(object watcher)
         {
-            string now = DeviceState.Get(this.property.ToString());
-            if (now == this.last)
+            var state = (SystemState) ((WeakReference) watcher).Target;
+            if (state == null)
             {
                 return;
             }
-            this.last = now;
-            ChangeEventHandler handler = this.Changed;
+            string now = DeviceState.Get(state.property.ToString());
+            if (now == state.last)
+            {
+                return;
+            }
+            state.last = now;
+            ChangeEventHandler handler = state.Changed;
             if (handler != null)
             {
-                handler(this, new ChangeEventArgs(GetValue(this.property)));
+                handler(state, new ChangeEventArgs(GetValue(state.property)));
             }
         }
     }
