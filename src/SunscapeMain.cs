@@ -1371,9 +1371,9 @@ namespace Sunscape
 
                             if (request.HaveResponse && responde != null)
                             {
-                                // UpdateWeatherSafe runs through Invoke, so its XML download runs
-                                // on the UI thread.
-                                this.Invoke(safe);
+                                // UpdateWeatherSafe runs on this thread, so its XML download does
+                                // not hold up the UI thread.
+                                safe();
                             }
                         }
                         if (responde != null)
@@ -1397,8 +1397,9 @@ namespace Sunscape
         private void UpdateWeatherSafe()
         {
             // The result goes to img\wtr\now.png, which UpdateOfficeSafe loads into the weather
-            // gauge; that file is the only handoff between the two. Any failure, including a
-            // missing condition node, keeps the previous file.
+            // gauge; that file is the only handoff between the two, and it is written on the UI
+            // thread, where UpdateOfficeSafe reads it. Any failure, including a missing condition
+            // node, keeps the previous file.
             try
             {
                 var doc = new XmlDocument();
@@ -1436,7 +1437,7 @@ namespace Sunscape
                                  this.weatherGadget.OffY);
                     g.Dispose();
 
-                    weatherTempImage.Save(this.basePath + "/img/wtr/now.png", ImageFormat.Png);
+                    this.Invoke(new ThreadSafeWeatherDelegate(delegate { weatherTempImage.Save(this.basePath + "/img/wtr/now.png", ImageFormat.Png); }));
                 }
             }
             catch
@@ -1778,12 +1779,17 @@ namespace Sunscape
             if (this.doWeather)
             {
                 // now.png is loaded fresh on every run and set as Image before the gauge is first
-                // shown, so DisplayWeather finds an image when it paints.
+                // shown, so DisplayWeather finds an image when it paints. It is read into memory,
+                // so the image does not hold the file that UpdateWeatherSafe writes again, and the
+                // image before is released.
                 if (File.Exists(this.basePath + "/img/wtr/now.png"))
                 {
-                    var w = new Bitmap(this.basePath + "/img/wtr/now.png");
+                    var w = new Bitmap(new MemoryStream(File.ReadAllBytes(this.basePath + "/img/wtr/now.png")));
+                    Image previous = this.weatherGauge.Image;
 
                     this.weatherGauge.Image = w;
+                    if (previous != null)
+                        previous.Dispose();
 
                     if (!this.weatherGauge.Visible)
                     {

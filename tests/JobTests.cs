@@ -3,7 +3,11 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -144,6 +148,50 @@ namespace Sunscape.Tests
             // 50 F is drawn as 10 C on the icon of condition 28.
             Assert.Equal(10, this.Get("weatherTemperature"));
             Assert.Equal(Pixel("img/wtr/28.png", 13, 28), Pixel("img/wtr/now.png", 13, 28));
+
+            // Each office update shows the file afresh and releases the image before.
+            Image shown = this.Ui(() => ((PictureBox) this.Get("weatherGauge")).Image);
+            Device.Until(() => this.Ui(() => ((PictureBox) this.Get("weatherGauge")).Image) != shown);
+            Assert.Throws<ArgumentException>(() => shown.Width);
+
+            // A forecast that is slow to come holds up the weather thread, not the screen.
+            var proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            IWebProxy network = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", ((IPEndPoint) proxy.LocalEndpoint).Port);
+            var weather = new Thread(() => this.Call("UpdateWeather")) { IsBackground = true };
+            weather.Start();
+            try
+            {
+                bool forecast = false;
+                while (!forecast)
+                {
+                    using (TcpClient client = proxy.AcceptTcpClient())
+                    {
+                        var reader = new StreamReader(client.GetStream());
+                        forecast = reader.ReadLine().Contains("forecastrss");
+                        if (forecast)
+                        {
+                            Assert.True(this.Form.BeginInvoke(new Action(() => { })).AsyncWaitHandle.WaitOne(3000));
+                        }
+                        else
+                        {
+                            // The connection probe is answered.
+                            while (reader.ReadLine() != string.Empty)
+                            {
+                            }
+                            byte[] ok = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: 0\r\n\r\n");
+                            client.GetStream().Write(ok, 0, ok.Length);
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                weather.Abort();
+                WebRequest.DefaultWebProxy = network;
+                proxy.Stop();
+            }
         }
 
         [Fact]
