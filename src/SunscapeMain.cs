@@ -701,7 +701,9 @@ namespace Sunscape
                 this.ReadSettings(SunscapeMain.CONFIG_SCREEN_REFRESH);
             }
 
-            // Wallpaper and its time beautifier.
+            // Wallpaper and its time beautifier. The frame before is released once the new one is
+            // built.
+            Bitmap previous = this.bbuffer;
             if (phoneRinging)
             {
                 // Each paint rebuilds bbuffer from scratch: the caller picture while ringing,
@@ -721,6 +723,8 @@ namespace Sunscape
             {
                 this.GetWallpaper();
             }
+            if (previous != null)
+                previous.Dispose();
 
             // All text goes into bbuffer instead of onto the screen, so the gauge backgrounds
             // copied from it include any text underneath.
@@ -998,6 +1002,8 @@ namespace Sunscape
             }
 
             #endregion
+
+            flash.Dispose();
 
             // The whole buffer goes to the screen in one call. OnPaintBackground is empty, so
             // nothing is erased between frames.
@@ -2958,7 +2964,7 @@ namespace Sunscape
 
             int toWidth = (int)Math.Max(Bitmap.Width * this.rotRatioX, 1);
             // The size follows rotRatio, clamped to at least 1 px: a 26 x 31 icon at ratio 2
-            // becomes 52 x 62. A new bitmap is returned and the source is left to the caller.
+            // becomes 52 x 62. A new bitmap is returned and the source is disposed.
             int toHeight = (int)Math.Max(Bitmap.Height * this.rotRatioY, 1);
 
             var toBitmap = new Bitmap(toWidth, toHeight);
@@ -2967,6 +2973,7 @@ namespace Sunscape
             g.DrawImage(Bitmap, new Rectangle(0, 0, toWidth, toHeight), new Rectangle(0, 0, Bitmap.Width, Bitmap.Height),
                         GraphicsUnit.Pixel);
             g.Dispose();
+            Bitmap.Dispose();
 
             return toBitmap;
         }
@@ -2981,13 +2988,14 @@ namespace Sunscape
         public Bitmap Scale(Bitmap Bitmap, int toWidth, int toHeight)
         {      
             // Stretches to the exact size whatever the aspect ratio: a 100 x 100 picture becomes
-            // 240 x 320 on a 240 x 320 screen.
+            // 240 x 320 on a 240 x 320 screen. The source is disposed.
             var toBitmap = new Bitmap(toWidth, toHeight);
 
             Graphics g = Graphics.FromImage(toBitmap);
             g.DrawImage(Bitmap, new Rectangle(0, 0, toWidth, toHeight), new Rectangle(0, 0, Bitmap.Width, Bitmap.Height),
                         GraphicsUnit.Pixel);
             g.Dispose();
+            Bitmap.Dispose();
 
             return toBitmap;
         }

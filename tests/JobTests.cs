@@ -84,6 +84,11 @@ namespace Sunscape.Tests
             Color hourly = Pixel("img/walls/portrait/portrait_" + DateTime.Now.Hour + ".jpg", 5, 250);
             Device.Until(() => this.Drawn(5, 250) == hourly || DateTime.Now.Minute == 0);
 
+            // A repaint releases the frame before.
+            Bitmap frame = this.Ui(() => (Bitmap) this.Get("bbuffer"));
+            this.Ui(() => this.Form.Refresh());
+            Assert.Throws<ArgumentException>(() => frame.Width);
+
             Device.Until(() => this.Ui(() => Gauges.All(g => ((Control) this.Get(g)).Visible)), 20);
             var painted = new System.Collections.Generic.HashSet<string>();
             PaintEventHandler count = (sender, e) => painted.Add(((Control) sender).Name);
