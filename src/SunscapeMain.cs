@@ -1704,13 +1704,15 @@ namespace Sunscape
                                 {
                                     if (doHumanTime)
                                     {
-                                        // DayOfWeek also counts from Sunday = 0, matching
-                                        // wDayOfWeek and the order of i8n_daysOfWeek.
-                                        if ((int) nextAppointment.Start.DayOfWeek == (this.stime.wDayOfWeek + 1) % 7)
+                                        // Today and tomorrow are the dates, so the same weekday a
+                                        // week on is the day's name. DayOfWeek counts from Sunday
+                                        // = 0, the order of i8n_daysOfWeek.
+                                        var today = new DateTime(this.stime.wYear, this.stime.wMonth, this.stime.wDay);
+                                        if (nextAppointment.Start.Date == today.AddDays(1))
                                         {
                                             sb.Append(i8n_tomorrow);
                                         }
-                                        else if ((int) nextAppointment.Start.DayOfWeek == this.stime.wDayOfWeek)
+                                        else if (nextAppointment.Start.Date == today)
                                         {
                                             sb.Append(i8n_today);
                                         }

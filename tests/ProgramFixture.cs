@@ -99,14 +99,17 @@ namespace Sunscape.Tests
         }
 
         /// <summary>
-        /// Sets the day of the week of the form's time, as the device clock would.
+        /// Sets the form's time, as the device clock would.
         /// </summary>
-        protected void SetTime(int dayOfWeek, int hour, int minute)
+        protected void SetTime(DateTime now)
         {
             var time = (SunscapeLib.NativeMethods.SYSTEMTIME) this.Get("stime");
-            time.wDayOfWeek = (ushort) dayOfWeek;
-            time.wHour = (ushort) hour;
-            time.wMinute = (ushort) minute;
+            time.wYear = (ushort) now.Year;
+            time.wMonth = (ushort) now.Month;
+            time.wDay = (ushort) now.Day;
+            time.wDayOfWeek = (ushort) now.DayOfWeek;
+            time.wHour = (ushort) now.Hour;
+            time.wMinute = (ushort) now.Minute;
             this.Set("stime", time);
         }
 

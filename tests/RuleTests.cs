@@ -29,7 +29,7 @@ namespace Sunscape.Tests
             {
                 var format = (string) this.TextField("clockText", "format");
                 this.SetTextField("clockText", "format", "h H m i I");
-                this.SetTime(1, hour, minute);
+                this.SetTime(new DateTime(2027, 3, 1, hour, minute, 0));
                 this.Set("tmpMinute", (ushort) 99);
                 this.Call("UpdateClockSafe");
                 this.SetTextField("clockText", "format", format);
@@ -56,13 +56,13 @@ namespace Sunscape.Tests
         [Fact]
         public void TheAlarmsDayIsTomorrowAcrossTheWeeksEndOrToday()
         {
-            // An alarm on Sundays at 7:05.
+            // An alarm on Sundays at 7:05, seen on a Saturday, a Sunday and a Wednesday.
             Device.SetState(JobTests.Alarm(0, 1, 425, 1, "Wake up"));
             foreach (var day in new[] { Tuple.Create(6, "Tomorrow"), Tuple.Create(0, "Today"), Tuple.Create(3, "Sunday") })
             {
                 Assert.Equal(day.Item2 + " 7:05 Wake up", this.Ui(() =>
                 {
-                    this.SetTime(day.Item1, 12, 0);
+                    this.SetTime(new DateTime(2027, 2, 28, 12, 0, 0).AddDays(day.Item1));
                     this.Call("UpdateOfficeSafe");
                     return (string) this.Get("currentAlarm");
                 }));
@@ -74,17 +74,10 @@ namespace Sunscape.Tests
         {
             // A Sunday, seen on a Saturday.
             Device.SetState(JobTests.Appointment(new DateTime(2027, 3, 7, 9, 5, 0)));
-            Assert.Equal("Dentist|9|7|March|3|05|Tomorrow|2027|High Street|\n", this.Ui(() =>
-            {
-                var format = (string) this.TextField("appointmentText", "format");
-                this.SetTextField("appointmentText", "format", "S|H|D|M|o|m|W|Y|P|l");
-                this.Set("doDate", false);
-                this.SetTime(6, 12, 0);
-                this.Call("UpdateOfficeSafe");
-                this.Set("doDate", true);
-                this.SetTextField("appointmentText", "format", format);
-                return (string) this.Get("appointment");
-            }));
+            Assert.Equal("Dentist|9|7|March|3|05|Tomorrow|2027|High Street|\n", this.AppointmentOn(new DateTime(2027, 3, 6, 12, 0, 0), "S|H|D|M|o|m|W|Y|P|l"));
+            // A week before, the same weekdays are neither tomorrow nor today.
+            Assert.Equal("Sunday", this.AppointmentOn(new DateTime(2027, 2, 27, 12, 0, 0), "W"));
+            Assert.Equal("Sunday", this.AppointmentOn(new DateTime(2027, 2, 28, 12, 0, 0), "W"));
         }
 
         [Fact]
@@ -263,6 +256,21 @@ namespace Sunscape.Tests
             Assert.Equal(42u, value);
             Assert.True(Registry.GetDWORDValue(Registry.HKCU, @"\ControlPanel\Volume", "Ringer", ref value));
             Assert.Equal(4294967295u, value);
+        }
+
+        private string AppointmentOn(DateTime now, string letters)
+        {
+            return this.Ui(() =>
+            {
+                var format = (string) this.TextField("appointmentText", "format");
+                this.SetTextField("appointmentText", "format", letters);
+                this.Set("doDate", false);
+                this.SetTime(now);
+                this.Call("UpdateOfficeSafe");
+                this.Set("doDate", true);
+                this.SetTextField("appointmentText", "format", format);
+                return (string) this.Get("appointment");
+            });
         }
 
         private Bitmap PaintGauge(string handler)
