@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 using System.Reflection;
 using SunscapeLib;
@@ -68,10 +69,13 @@ namespace Sunscape
 
 		protected override void OnPaint(PaintEventArgs e)
 		{
-			Bitmap msc = new Bitmap(Assembly.GetExecutingAssembly().GetManifestResourceStream("Sunscape.img.msc.loader.png"));
-			// Centres the loader on the screen rather than on the form. For example, a
-			// 240-pixel-wide screen and a 100-pixel image give x = 70.
-			DrawImage(msc, (Screen.PrimaryScreen.Bounds.Right - msc.Width)/2, (Screen.PrimaryScreen.Bounds.Bottom - msc.Height)/2, e);
+			using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Sunscape.img.msc.loader.png"))
+			using (Bitmap msc = new Bitmap(stream))
+			{
+				// Centres the loader on the screen rather than on the form. For example, a
+				// 240-pixel-wide screen and a 100-pixel image give x = 70.
+				DrawImage(msc, (Screen.PrimaryScreen.Bounds.Right - msc.Width)/2, (Screen.PrimaryScreen.Bounds.Bottom - msc.Height)/2, e);
+			}
 		}
 
 		private void DrawImage(Bitmap bmp, int x, int y, PaintEventArgs e)

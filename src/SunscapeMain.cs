@@ -1071,6 +1071,7 @@ namespace Sunscape
                     var p = new Process();
                     p.StartInfo.FileName = @"\Windows\cprog.exe";
                     p.Start();
+                    p.Dispose();
                     dialerStarted = true;
 
                     Thread.Sleep(250);
@@ -1097,6 +1098,7 @@ namespace Sunscape
                                 var p = new Process();
                                 p.StartInfo.FileName = @"\Windows\cprog.exe";
                                 p.Start();
+                                p.Dispose();
                                 dialerStarted = true;
 
                                 return NativeMethods.CallNextHookEx(NativeMethods.WH_KEYBOARD_LL, code, wParam,
