@@ -70,11 +70,11 @@ namespace Sunscape
 		protected override void OnPaint(PaintEventArgs e)
 		{
 			using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Sunscape.img.msc.loader.png"))
-			using (Bitmap msc = new Bitmap(stream))
+			using (Bitmap loader = new Bitmap(stream))
 			{
 				// Centres the loader on the screen rather than on the form. For example, a
 				// 240-pixel-wide screen and a 100-pixel image give x = 70.
-				DrawImage(msc, (Screen.PrimaryScreen.Bounds.Right - msc.Width)/2, (Screen.PrimaryScreen.Bounds.Bottom - msc.Height)/2, e);
+				DrawImage(loader, (Screen.PrimaryScreen.Bounds.Right - loader.Width)/2, (Screen.PrimaryScreen.Bounds.Bottom - loader.Height)/2, e);
 			}
 		}
 

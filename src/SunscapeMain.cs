@@ -1369,24 +1369,24 @@ namespace Sunscape
                 {
                     try
                     {
-                        HttpWebResponse responde = null;
+                        HttpWebResponse response = null;
                         var request = WebRequest.Create("http://www.yahoo.com") as HttpWebRequest;
                         if (request != null)
                         {
                             request.Timeout = 5000;
 
-                            responde = request.GetResponse() as HttpWebResponse;
+                            response = request.GetResponse() as HttpWebResponse;
 
-                            if (request.HaveResponse && responde != null)
+                            if (request.HaveResponse && response != null)
                             {
                                 // UpdateWeatherSafe runs on this thread, so its XML download does
                                 // not hold up the UI thread.
                                 safe();
                             }
                         }
-                        if (responde != null)
+                        if (response != null)
                         {
-                            responde.Close();
+                            response.Close();
                         }
                     }
                     catch
@@ -1998,12 +1998,12 @@ namespace Sunscape
 
                 if (doScreenOff)
                 {
-                    // counter counts ticks, so x is roughly the elapsed milliseconds. Example:
-                    // screenOffDelay 30000 is reached on the 31st tick. The count keeps growing
-                    // while the pressure bar is non-zero or the phone rings, so once both clear
-                    // after the delay has passed, the backlight goes off on the next tick.
-                    int x = 1000*counter++;
-                    if (numPresses == 0 && !phoneRinging && x >= screenOffDelay)
+                    // counter counts ticks, so elapsed is roughly the elapsed milliseconds.
+                    // Example: screenOffDelay 30000 is reached on the 31st tick. The count keeps
+                    // growing while the pressure bar is non-zero or the phone rings, so once both
+                    // clear after the delay has passed, the backlight goes off on the next tick.
+                    int elapsed = 1000*counter++;
+                    if (numPresses == 0 && !phoneRinging && elapsed >= screenOffDelay)
                     {
                         // The reset makes the next off event a full delay later. The keyboard hook
                         // passes VK_OFF, so this synthesized key reaches the system.
@@ -2412,10 +2412,10 @@ namespace Sunscape
                         }
                         else if (i == answerPressurePoint)
                         {
-                            var reject = new Bitmap(this.basePath + "/img/ppts/pp_answer.png");
-                            reject = this.Scale(reject);
+                            var answer = new Bitmap(this.basePath + "/img/ppts/pp_answer.png");
+                            answer = this.Scale(answer);
 
-                            this.pPoints[i].Image = reject;
+                            this.pPoints[i].Image = answer;
                         }
                     }
                     else
@@ -2959,25 +2959,25 @@ namespace Sunscape
         /// <summary>
         ///  Scales an image
         /// </summary>
-        /// <param name="Bitmap"></param>
+        /// <param name="image"></param>
         /// <returns></returns>
-        private Bitmap Scale(Image Bitmap)
+        private Bitmap Scale(Image image)
         {
             // For using with wallpaper.
             // In order to stretch really small images, we need to set a base minimum.
 
-            int toWidth = (int)Math.Max(Bitmap.Width * this.rotRatioX, 1);
+            int toWidth = (int)Math.Max(image.Width * this.rotRatioX, 1);
             // The size follows rotRatio, clamped to at least 1 px: a 26 x 31 icon at ratio 2
             // becomes 52 x 62. A new bitmap is returned and the source is disposed.
-            int toHeight = (int)Math.Max(Bitmap.Height * this.rotRatioY, 1);
+            int toHeight = (int)Math.Max(image.Height * this.rotRatioY, 1);
 
             var toBitmap = new Bitmap(toWidth, toHeight);
 
             Graphics g = Graphics.FromImage(toBitmap);
-            g.DrawImage(Bitmap, new Rectangle(0, 0, toWidth, toHeight), new Rectangle(0, 0, Bitmap.Width, Bitmap.Height),
+            g.DrawImage(image, new Rectangle(0, 0, toWidth, toHeight), new Rectangle(0, 0, image.Width, image.Height),
                         GraphicsUnit.Pixel);
             g.Dispose();
-            Bitmap.Dispose();
+            image.Dispose();
 
             return toBitmap;
         }
@@ -2985,21 +2985,21 @@ namespace Sunscape
         /// <summary>
         /// Scales a given image.
         /// </summary>
-        /// <param name="Bitmap"></param>
+        /// <param name="bitmap"></param>
         /// <param name="toWidth"></param>
         /// <param name="toHeight"></param>
         /// <returns></returns>
-        public Bitmap Scale(Bitmap Bitmap, int toWidth, int toHeight)
+        public Bitmap Scale(Bitmap bitmap, int toWidth, int toHeight)
         {      
             // Stretches to the exact size whatever the aspect ratio: a 100 x 100 picture becomes
             // 240 x 320 on a 240 x 320 screen. The source is disposed.
             var toBitmap = new Bitmap(toWidth, toHeight);
 
             Graphics g = Graphics.FromImage(toBitmap);
-            g.DrawImage(Bitmap, new Rectangle(0, 0, toWidth, toHeight), new Rectangle(0, 0, Bitmap.Width, Bitmap.Height),
+            g.DrawImage(bitmap, new Rectangle(0, 0, toWidth, toHeight), new Rectangle(0, 0, bitmap.Width, bitmap.Height),
                         GraphicsUnit.Pixel);
             g.Dispose();
-            Bitmap.Dispose();
+            bitmap.Dispose();
 
             return toBitmap;
         }
@@ -3069,14 +3069,14 @@ namespace Sunscape
             // The wallpaper under the gauge is copied from bbuffer to the gauge's own origin, then
             // the icon is drawn with its top-left pixel colour made transparent. Icons therefore
             // need that corner colour as their background.
-            var pimgc = new ImageAttributes();
-            pimgc.SetColorKey(indicator.GetPixel(0, 0), indicator.GetPixel(0, 0));
+            var transparency = new ImageAttributes();
+            transparency.SetColorKey(indicator.GetPixel(0, 0), indicator.GetPixel(0, 0));
 
             e.Graphics.DrawImage(this.bbuffer, 0, 0,
                                  new Rectangle(this.batteryGauge.Left, this.batteryGauge.Top, indicator.Width,
                                                indicator.Height), GraphicsUnit.Pixel);
             e.Graphics.DrawImage(indicator, new Rectangle(0, 0, indicator.Width, indicator.Height), 0, 0,
-                                 indicator.Width, indicator.Height, GraphicsUnit.Pixel, pimgc);
+                                 indicator.Width, indicator.Height, GraphicsUnit.Pixel, transparency);
 
             indicator.Dispose();
         }
@@ -3098,14 +3098,14 @@ namespace Sunscape
                          new SolidBrush(this.taskGadget.FontColor), this.taskGadget.OffX, this.taskGadget.OffY);
             g.Dispose();
 
-            var pimgc = new ImageAttributes();
-            pimgc.SetColorKey(tasks.GetPixel(0, 0), tasks.GetPixel(0, 0));
+            var transparency = new ImageAttributes();
+            transparency.SetColorKey(tasks.GetPixel(0, 0), tasks.GetPixel(0, 0));
 
             e.Graphics.DrawImage(this.bbuffer, 0, 0,
                                  new Rectangle(this.taskGauge.Left, this.taskGauge.Top, tasks.Width, tasks.Height),
                                  GraphicsUnit.Pixel);
             e.Graphics.DrawImage(tasks, new Rectangle(0, 0, tasks.Width, tasks.Height), 0, 0, tasks.Width, tasks.Height,
-                                 GraphicsUnit.Pixel, pimgc);
+                                 GraphicsUnit.Pixel, transparency);
             tasks.Dispose();
         }
 
@@ -3125,14 +3125,14 @@ namespace Sunscape
                          new SolidBrush(this.emailGadget.FontColor), this.emailGadget.OffX, this.emailGadget.OffY);
             g.Dispose();
 
-            var pimgc = new ImageAttributes();
-            pimgc.SetColorKey(email.GetPixel(0, 0), email.GetPixel(0, 0));
+            var transparency = new ImageAttributes();
+            transparency.SetColorKey(email.GetPixel(0, 0), email.GetPixel(0, 0));
 
             e.Graphics.DrawImage(this.bbuffer, 0, 0,
                                  new Rectangle(this.emailGauge.Left, this.emailGauge.Top, email.Width, email.Height),
                                  GraphicsUnit.Pixel);
             e.Graphics.DrawImage(email, new Rectangle(0, 0, email.Width, email.Height), 0, 0, email.Width, email.Height,
-                                 GraphicsUnit.Pixel, pimgc);
+                                 GraphicsUnit.Pixel, transparency);
             email.Dispose();
         }
 
@@ -3152,14 +3152,14 @@ namespace Sunscape
                          new SolidBrush(this.messGadget.FontColor), this.messGadget.OffX, this.messGadget.OffY);
             g.Dispose();
 
-            var pimgc = new ImageAttributes();
-            pimgc.SetColorKey(mess.GetPixel(0, 0), mess.GetPixel(0, 0));
+            var transparency = new ImageAttributes();
+            transparency.SetColorKey(mess.GetPixel(0, 0), mess.GetPixel(0, 0));
 
             e.Graphics.DrawImage(this.bbuffer, 0, 0,
                                  new Rectangle(this.messGauge.Left, this.messGauge.Top, mess.Width, mess.Height),
                                  GraphicsUnit.Pixel);
             e.Graphics.DrawImage(mess, new Rectangle(0, 0, mess.Width, mess.Height), 0, 0, mess.Width, mess.Height,
-                                 GraphicsUnit.Pixel, pimgc);
+                                 GraphicsUnit.Pixel, transparency);
             mess.Dispose();
         }
 
@@ -3179,14 +3179,14 @@ namespace Sunscape
                          new SolidBrush(this.callsGadget.FontColor), this.callsGadget.OffX, this.callsGadget.OffY);
             g.Dispose();
 
-            var pimgc = new ImageAttributes();
-            pimgc.SetColorKey(calls.GetPixel(0, 0), calls.GetPixel(0, 0));
+            var transparency = new ImageAttributes();
+            transparency.SetColorKey(calls.GetPixel(0, 0), calls.GetPixel(0, 0));
 
             e.Graphics.DrawImage(this.bbuffer, 0, 0,
                                  new Rectangle(this.callsGauge.Left, this.callsGauge.Top, calls.Width, calls.Height),
                                  GraphicsUnit.Pixel);
             e.Graphics.DrawImage(calls, new Rectangle(0, 0, calls.Width, calls.Height), 0, 0, calls.Width, calls.Height,
-                                 GraphicsUnit.Pixel, pimgc);
+                                 GraphicsUnit.Pixel, transparency);
             calls.Dispose();
         }
 
@@ -3270,14 +3270,14 @@ namespace Sunscape
 
             g.Dispose();
 
-            var trans = new ImageAttributes();
-            trans.SetColorKey(indicator.GetPixel(0, 0), indicator.GetPixel(0, 0));
+            var transparency = new ImageAttributes();
+            transparency.SetColorKey(indicator.GetPixel(0, 0), indicator.GetPixel(0, 0));
 
             e.Graphics.DrawImage(this.bbuffer, 0, 0,
                                  new Rectangle(this.volumeGauge.Left, this.volumeGauge.Top, indicator.Width,
                                                indicator.Height), GraphicsUnit.Pixel);
             e.Graphics.DrawImage(indicator, new Rectangle(0, 0, indicator.Width, indicator.Height), 0, 0,
-                                 indicator.Width, indicator.Height, GraphicsUnit.Pixel, trans);
+                                 indicator.Width, indicator.Height, GraphicsUnit.Pixel, transparency);
 
             indicator.Dispose();
         }
@@ -3290,9 +3290,9 @@ namespace Sunscape
 
             Graphics g = Graphics.FromImage(indicator);
 
-            var pimgc = new ImageAttributes();
+            var transparency = new ImageAttributes();
             // The colour key is taken before the number is drawn.
-            pimgc.SetColorKey(indicator.GetPixel(0, 0), indicator.GetPixel(0, 0));
+            transparency.SetColorKey(indicator.GetPixel(0, 0), indicator.GetPixel(0, 0));
 
             // 100 is shown as "F" so the label fits in two characters.
             if (signalCount.ToString() == "100")
@@ -3315,7 +3315,7 @@ namespace Sunscape
                                  new Rectangle(this.signalGauge.Left, this.signalGauge.Top, indicator.Width,
                                                indicator.Height), GraphicsUnit.Pixel);
             e.Graphics.DrawImage(indicator, new Rectangle(0, 0, indicator.Width, indicator.Height), 0, 0,
-                                 indicator.Width, indicator.Height, GraphicsUnit.Pixel, pimgc);
+                                 indicator.Width, indicator.Height, GraphicsUnit.Pixel, transparency);
             indicator.Dispose();
         }
 
@@ -3327,10 +3327,10 @@ namespace Sunscape
         private void DisplayWeather(object sender, PaintEventArgs e)
         {
             // Draws weather.
-            var pimgc = new ImageAttributes();
+            var transparency = new ImageAttributes();
             // UpdateOfficeSafe sets Image before the gauge is first shown. The image is drawn at
             // the gauge's Bounds size, not its own size.
-            pimgc.SetColorKey(((Bitmap) this.weatherGauge.Image).GetPixel(0, 0),
+            transparency.SetColorKey(((Bitmap) this.weatherGauge.Image).GetPixel(0, 0),
                               ((Bitmap) this.weatherGauge.Image).GetPixel(0, 0));
 
             e.Graphics.DrawImage(this.bbuffer, 0, 0,
@@ -3339,7 +3339,7 @@ namespace Sunscape
             e.Graphics.DrawImage(this.weatherGauge.Image,
                                  new Rectangle(0, 0, this.weatherGauge.Bounds.Width, this.weatherGauge.Bounds.Height), 0,
                                  0, this.weatherGauge.Bounds.Width, this.weatherGauge.Bounds.Height, GraphicsUnit.Pixel,
-                                 pimgc);
+                                 transparency);
         }
         #endregion
 
