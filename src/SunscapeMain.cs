@@ -2009,7 +2009,7 @@ namespace Sunscape
                         // passes VK_OFF, so this synthesized key reaches the system.
                         counter = 0;
                         // Turn off backlight.
-                        NativeMethods.keybd_event(VK_OFF, 0x0, 0, 0);
+                        NativeMethods.keybd_event(VK_OFF, 0x0, KEYEVENTF_KEYDOWN, 0);
                         NativeMethods.keybd_event(VK_OFF, 0x0, KEYEVENTF_KEYUP, 0);
                     }
                 }
@@ -3466,7 +3466,7 @@ namespace Sunscape
                         // noKeyPress is set before keybd_event so that KeyboardHookProc lets the
                         // synthesized F4 through.
                         noKeyPress = true;
-                        NativeMethods.keybd_event(VK_F4, 0x0, 0, 0);
+                        NativeMethods.keybd_event(VK_F4, 0x0, KEYEVENTF_KEYDOWN, 0);
                         NativeMethods.keybd_event(VK_F4, 0x0, KEYEVENTF_KEYUP, 0);
                         phoneIsHandled = true;
                     }
@@ -3474,7 +3474,7 @@ namespace Sunscape
                     {
                         // Set before keybd_event so that the hook passes the synthesized F3.
                         noKeyPress = true;
-                        NativeMethods.keybd_event(VK_F3, 0x0, 0, 0);
+                        NativeMethods.keybd_event(VK_F3, 0x0, KEYEVENTF_KEYDOWN, 0);
                         NativeMethods.keybd_event(VK_F3, 0x0, KEYEVENTF_KEYUP, 0);
                         phoneIsHandled = true;
                     }
@@ -3484,14 +3484,14 @@ namespace Sunscape
                     if (this.pPoints[answerPressurePoint].Visible)
                     {
                         noKeyPress = true;
-                        NativeMethods.keybd_event(VK_F3, 0x0, 0, 0);
+                        NativeMethods.keybd_event(VK_F3, 0x0, KEYEVENTF_KEYDOWN, 0);
                         NativeMethods.keybd_event(VK_F3, 0x0, KEYEVENTF_KEYUP, 0);
                         phoneIsHandled = true;
                     }
                     else if (this.pPoints[rejectPressurePoint].Visible)
                     {
                         noKeyPress = true;
-                        NativeMethods.keybd_event(VK_F4, 0x0, 0, 0);
+                        NativeMethods.keybd_event(VK_F4, 0x0, KEYEVENTF_KEYDOWN, 0);
                         NativeMethods.keybd_event(VK_F4, 0x0, KEYEVENTF_KEYUP, 0);
                         phoneIsHandled = true;
                     }
@@ -3512,14 +3512,14 @@ namespace Sunscape
                     if (this.pPoints[rejectPressurePoint].Visible)
                     {
                         noKeyPress = true;
-                        NativeMethods.keybd_event(VK_F4, 0x0, 0, 0);
+                        NativeMethods.keybd_event(VK_F4, 0x0, KEYEVENTF_KEYDOWN, 0);
                         NativeMethods.keybd_event(VK_F4, 0x0, KEYEVENTF_KEYUP, 0);
                         phoneIsHandled = true;
                     }
                     else if (this.pPoints[answerPressurePoint].Visible)
                     {
                         noKeyPress = true;
-                        NativeMethods.keybd_event(VK_F3, 0x0, 0, 0);
+                        NativeMethods.keybd_event(VK_F3, 0x0, KEYEVENTF_KEYDOWN, 0);
                         NativeMethods.keybd_event(VK_F3, 0x0, KEYEVENTF_KEYUP, 0);
                         phoneIsHandled = true;
                     }
@@ -3529,14 +3529,14 @@ namespace Sunscape
                     if (this.pPoints[answerPressurePoint].Visible)
                     {
                         noKeyPress = true;
-                        NativeMethods.keybd_event(VK_F3, 0x0, 0, 0);
+                        NativeMethods.keybd_event(VK_F3, 0x0, KEYEVENTF_KEYDOWN, 0);
                         NativeMethods.keybd_event(VK_F3, 0x0, KEYEVENTF_KEYUP, 0);
                         phoneIsHandled = true;
                     }
                     else if (this.pPoints[rejectPressurePoint].Visible)
                     {
                         noKeyPress = true;
-                        NativeMethods.keybd_event(VK_F4, 0x0, 0, 0);
+                        NativeMethods.keybd_event(VK_F4, 0x0, KEYEVENTF_KEYDOWN, 0);
                         NativeMethods.keybd_event(VK_F4, 0x0, KEYEVENTF_KEYUP, 0);
                         phoneIsHandled = true;
                     }
