@@ -1212,7 +1212,6 @@ namespace Sunscape
                     // with a space.
                     var call = new StringBuilder();
                     char[] format = this.phoneText.format.ToCharArray();
-                    int counter = 0;
 
                     for (int i = 0; i < format.Length; i++)
                     {
@@ -1297,7 +1296,6 @@ namespace Sunscape
                                 }
                             case 'L':
                                 {
-                                    counter++;
                                     call.Append("\r");
                                     break;
                                 }
@@ -1314,7 +1312,6 @@ namespace Sunscape
                     // name and the number on two lines.
                     if (this.phoneText.posX == 0)
                     {
-                        this.multiplePhoneStrings = new String[counter + 1];
                         this.multiplePhoneStrings = Regex.Split(call.ToString(), "\r");
                     }
 
@@ -1430,8 +1427,7 @@ namespace Sunscape
                     // and OffY, already ratio-scaled in ReadSettings, fall on the scaled icon.
                     weatherImage = this.Scale(weatherImage);
 
-                    Image weatherTempImage = new Bitmap(weatherImage);
-                    var g = Graphics.FromImage(weatherTempImage);
+                    var g = Graphics.FromImage(weatherImage);
 
                     // The feed value is converted only for 'c' or 'C', and any other standard
                     // shows it as received. The conversion truncates toward zero: 50 gives 10, 33
@@ -1445,7 +1441,7 @@ namespace Sunscape
                                  this.weatherGadget.OffY);
                     g.Dispose();
 
-                    this.Invoke(new ThreadSafeWeatherDelegate(delegate { weatherTempImage.Save(this.basePath + "/img/wtr/now.png", ImageFormat.Png); }));
+                    this.Invoke(new ThreadSafeWeatherDelegate(delegate { weatherImage.Save(this.basePath + "/img/wtr/now.png", ImageFormat.Png); }));
                 }
             }
             catch
@@ -1512,7 +1508,7 @@ namespace Sunscape
                                     // so 5 becomes "05".
                                     int min = (int)
                                               ((((float) alarms.timeSet[alarms.alarmIndex])/60 -
-                                                (int) ((float) alarms.timeSet[alarms.alarmIndex])/60)*60 +
+                                                alarms.timeSet[alarms.alarmIndex]/60)*60 +
                                                0.5F);
                                     if (min.ToString().Length < 2)
                                         sb.Append("0" + min);
@@ -1658,8 +1654,6 @@ namespace Sunscape
 
                     var sb = new StringBuilder();
 
-                    int counter = 0;
-
                     for (int i = 0; i < format.Length; i++)
                     {
                         switch (format[i])
@@ -1737,7 +1731,6 @@ namespace Sunscape
                                 }
                             case 'L':
                                 {
-                                    counter++;
                                     sb.Append("\r");
                                     break;
                                 }
@@ -1760,11 +1753,10 @@ namespace Sunscape
                         }
                     }
 
-                    // Same split rule as the phone text: rebuilt only when posX is 0, one entry
-                    // per 'L'.
+                    // Same split rule as the phone text: rebuilt only when posX is 0, split at
+                    // each 'L'.
                     if (this.appointmentText.posX == 0)
                     {
-                        this.multipleAppointmentStrings = new String[counter + 1];
                         this.multipleAppointmentStrings = Regex.Split(sb.ToString(), "\r");
                     }
 
@@ -2051,18 +2043,9 @@ namespace Sunscape
                     // 12-hour without a leading zero: 15 gives 3, and hours 0 to 12 print
                     // unchanged, so 0 stays 0.
                     case 'h':
-                        int h;
-                        if (int.Parse(this.stime.wHour.ToString()) > 12)
+                        if (this.stime.wHour > 12)
                         {
-                            if (int.Parse(this.stime.wHour.ToString()) != 12)
-                            {
-                                h = int.Parse(this.stime.wHour.ToString()) - 12;
-                            }
-                            else
-                            {                               
-                                h = int.Parse(this.stime.wHour.ToString());
-                            }
-                            sb.Append(h);
+                            sb.Append(this.stime.wHour - 12);
                         }
                         else
                         {
@@ -2085,12 +2068,12 @@ namespace Sunscape
                     case 'i':
                         // pm for hours 12 to 23; hours 0 to 11 give am. 'I' does the same in
                         // capitals.
-                        if (int.Parse(this.stime.wHour.ToString()) >= 12) sb.Append("pm");
+                        if (this.stime.wHour >= 12) sb.Append("pm");
                         else
                             sb.Append("am");
                         break;
                     case 'I':
-                        if (int.Parse(this.stime.wHour.ToString()) >= 12) sb.Append("PM");
+                        if (this.stime.wHour >= 12) sb.Append("PM");
                         else
                             sb.Append("AM");
                         break;
@@ -3295,7 +3278,7 @@ namespace Sunscape
             transparency.SetColorKey(indicator.GetPixel(0, 0), indicator.GetPixel(0, 0));
 
             // 100 is shown as "F" so the label fits in two characters.
-            if (signalCount.ToString() == "100")
+            if (this.signalCount == 100)
             {
                 g.DrawString("F",
                              new Font(this.signalGadget.FontFamily, this.signalGadget.FontSize, FontStyle.Bold),
