@@ -28,7 +28,7 @@ namespace Sunscape.Tests
         }
 
         [Fact]
-        public void Job01_StartShowsTheSplashThenTheLockScreenFullScreen()
+        public void StartShowsTheSplashThenTheLockScreenFullScreen()
         {
             string log = Device.Log;
             // The splash hides the taskbar before SunscapeMain starts, and SunscapeMain closed it.
@@ -59,7 +59,7 @@ namespace Sunscape.Tests
         }
 
         [Fact]
-        public void Job02_ATapOrAKeyOnTheSplashEndsTheProcessAndGivesTheTaskbarBack()
+        public void ATapOrAKeyOnTheSplashEndsTheProcessAndGivesTheTaskbarBack()
         {
             foreach (string input in new[] { "mousemove 120 160 click 1", "mousemove 120 160 key x" })
             {
@@ -79,7 +79,7 @@ namespace Sunscape.Tests
         }
 
         [Fact]
-        public void Job03_TheHourlyWallpaperAndTheGaugesRepaintOnTheHourChange()
+        public void TheHourlyWallpaperAndTheGaugesRepaintOnTheHourChange()
         {
             Color hourly = Pixel("img/walls/portrait/portrait_" + DateTime.Now.Hour + ".jpg", 5, 250);
             Device.Until(() => this.Drawn(5, 250) == hourly || DateTime.Now.Minute == 0);
@@ -105,7 +105,7 @@ namespace Sunscape.Tests
         }
 
         [Fact]
-        public void Job04_TheClockText()
+        public void TheClockText()
         {
             Device.Until(() =>
             {
@@ -116,7 +116,7 @@ namespace Sunscape.Tests
         }
 
         [Fact]
-        public void Job05_TheDateText()
+        public void TheDateText()
         {
             Device.Until(() =>
             {
@@ -126,7 +126,7 @@ namespace Sunscape.Tests
         }
 
         [Fact]
-        public void Job06_TheAlarmText()
+        public void TheAlarmText()
         {
             int tomorrow = 1 << (((int) DateTime.Now.DayOfWeek + 1) % 7);
             Device.SetState(Alarm(0, 1, 425, tomorrow, "Wake up"));
@@ -137,7 +137,7 @@ namespace Sunscape.Tests
         }
 
         [Fact]
-        public void Job07_TheAppointmentText()
+        public void TheAppointmentText()
         {
             Device.SetState(Appointment(DateTime.Today.AddDays(1).AddMinutes(9 * 60 + 30)));
             Device.Until(() => string.Join("|", (string[]) this.Get("multipleAppointmentStrings") ?? new string[0]) == "Dentist|Tomorrow 9:30|High Street");
@@ -147,7 +147,7 @@ namespace Sunscape.Tests
         }
 
         [Fact]
-        public void Job08_TheWeatherGauge()
+        public void TheWeatherGauge()
         {
             Device.Until(() => this.Ui(() => ((Control) this.Get("weatherGauge")).Visible), 20);
             // 50 F is drawn as 10 C on the icon of condition 28.
@@ -200,7 +200,7 @@ namespace Sunscape.Tests
         }
 
         [Fact]
-        public void Job09_TheStatusGaugesShowTheirCounts()
+        public void TheStatusGaugesShowTheirCounts()
         {
             Device.Until(() => this.Ui(() => ((Control) this.Get("taskGauge")).Visible && ((Control) this.Get("callsGauge")).Visible));
             Assert.Equal("100", this.Get("batteryPercent"));
@@ -220,7 +220,7 @@ namespace Sunscape.Tests
         }
 
         [Fact]
-        public void Job10_FingerMovesUnlock()
+        public void FingerMovesUnlock()
         {
             using (var child = new Child(Device.Base))
             {
@@ -232,7 +232,7 @@ namespace Sunscape.Tests
         }
 
         [Fact]
-        public void Job11_AnIncomingCallShowsTheCaller()
+        public void AnIncomingCallShowsTheCaller()
         {
             string picture = Path.Combine(Device.Dir, "ada.png");
             using (var bitmap = new Bitmap(30, 40))
@@ -251,7 +251,7 @@ namespace Sunscape.Tests
         }
 
         [Fact]
-        public void Job12_TheSliderAnswersACall()
+        public void TheSliderAnswersACall()
         {
             using (var child = new Child(new[] { "PhoneIncomingCall=true", "PhoneActiveCallCount=1" }))
             {
@@ -265,7 +265,7 @@ namespace Sunscape.Tests
         }
 
         [Fact]
-        public void Job13_AnIncomingCallQuitsWhenThePhoneIsOff()
+        public void AnIncomingCallQuitsWhenThePhoneIsOff()
         {
             using (var child = new Child(Device.Base, xml => xml.Replace("<phone>\n    <portrait>\n      <enabled>true", "<phone>\n    <portrait>\n      <enabled>false")))
             {
@@ -278,7 +278,7 @@ namespace Sunscape.Tests
         }
 
         [Fact]
-        public void Job14_TheHookSwallowsTheHardwareKeys()
+        public void TheHookSwallowsTheHardwareKeys()
         {
             Device.Press("65 39 223");
             Device.Until(() => Device.Log.Contains("pressed: key 223 up"));
@@ -288,13 +288,13 @@ namespace Sunscape.Tests
         }
 
         [Fact]
-        public void Job15_TheScreenGoesOffWithNoPressureAndNoCall()
+        public void TheScreenGoesOffWithNoPressureAndNoCall()
         {
             Device.Until(() => Device.Log.Contains("keybd_event: key 223 down reached the system"), 40);
         }
 
         [Fact]
-        public void Job16_AFiringAlarmQuits()
+        public void AFiringAlarmQuits()
         {
             Device.Until(() => DateTime.Now.Second < 45, 20);
             DateTime now = DateTime.Now;
@@ -306,7 +306,7 @@ namespace Sunscape.Tests
         }
 
         [Fact]
-        public void Job17_RotationLaysTheScreenOutForTheOtherOrientation()
+        public void RotationLaysTheScreenOutForTheOtherOrientation()
         {
             try
             {
@@ -331,7 +331,7 @@ namespace Sunscape.Tests
         }
 
         [Fact]
-        public void Job18_ACrashIsReported()
+        public void ACrashIsReported()
         {
             using (var child = new Child(Device.Base, xml => xml.Replace("<color>#FFFFFF</color>", "<color>#FFF</color>")))
             {
