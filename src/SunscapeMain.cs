@@ -52,7 +52,7 @@ namespace Sunscape
         }
 
         /// <summary>
-        /// The same set the constructor passes to ReadSettings.
+        /// Every section, which the constructor reads.
         /// </summary>
         private const config CONFIG_ALL = config.Orientation |
                                           config.General |
@@ -611,23 +611,7 @@ namespace Sunscape
             Bounds = new Rectangle(0, 0, this.screenRight, this.screenBottom);
 
             // Read settings and update UI.
-            this.ReadSettings(config.Orientation |
-                              config.General |
-                              config.Phone |
-                              config.Pressure |
-                              config.Clock |
-                              config.Alarm |
-                              config.Date |
-                              config.Appointment |
-                              config.Weather |
-                              config.Signal |
-                              config.Battery |
-                              config.Volume |
-                              config.Tasks |
-                              config.Email |
-                              config.Messaging |
-                              config.Calls |
-                              config.Locale);
+            this.ReadSettings(SunscapeMain.CONFIG_ALL);
 
 
             // Start all threads.
