@@ -1974,8 +1974,8 @@ namespace Sunscape
 
                 if (doScreenOff)
                 {
-                    // counter counts ticks, so elapsed is roughly the elapsed milliseconds.
-                    // Example: screenOffDelay 30000 is reached on the 31st tick. The count keeps
+                    // counter counts ticks of about a second, so elapsed is roughly in
+                    // milliseconds. Example: screenOffDelay 30000 is reached on the 31st tick. The count keeps
                     // growing while the pressure bar is non-zero or the phone rings, so once both
                     // clear after the delay has passed, the backlight goes off on the next tick.
                     int elapsed = 1000*counter++;
