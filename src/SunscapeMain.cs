@@ -1342,8 +1342,6 @@ namespace Sunscape
             // Every sleepWeather ms, if any connection exists, a probe request with a 5 s timeout
             // checks that the network answers before the forecast is fetched. Any failure is
             // swallowed and tried again next cycle.
-            var safe = new ThreadSafeWeatherDelegate(this.UpdateWeatherSafe);
-
             while (true)
             {
                 if (SystemState.ConnectionsCount > 0)
@@ -1362,7 +1360,7 @@ namespace Sunscape
                             {
                                 // UpdateWeatherSafe runs on this thread, so its XML download does
                                 // not hold up the UI thread.
-                                safe();
+                                this.UpdateWeatherSafe();
                             }
                         }
                         if (response != null)
